@@ -12,7 +12,7 @@ internal sealed record StatusJson(
   ushort Port,
   string Fingerprint,
   bool Paused,
-  IReadOnlyList<(string id, string name, bool viewing)> Connected,
+  IReadOnlyList<(string Id, string Name, bool Viewing)> Connected,
   IReadOnlyList<DeviceEntry> Devices,
   DeviceEntry? Pairing,
   VoiceEntry? Voice,
@@ -23,11 +23,11 @@ internal sealed record StatusJson(
   /// <summary>
   /// Names keep the order of the connected list, duplicates included.
   /// </summary>
-  public IEnumerable<string> ConnectedNames => Connected.Select(device => device.name);
+  public IEnumerable<string> ConnectedNames => Connected.Select(device => device.Name);
 
   // whether the client sits in front of a screen right now
   public bool IsViewing(string id) =>
-    Connected.Any(device => device.id == id && device.viewing);
+    Connected.Any(device => device.Id == id && device.Viewing);
 
   /// <summary>
   /// Same value as Pairing, exposed as a device entry.
@@ -110,6 +110,7 @@ internal sealed record StatusJson(
         device.GetProperty("name").GetString() ?? "",
         device.GetProperty("allow_screen").GetBoolean(),
         device.GetProperty("allow_clipboard").GetBoolean(),
+        null,
         LastSeen: device.TryGetProperty("last_seen", out var lastSeen)
           ? lastSeen.GetUInt64()
           : 0ul,
