@@ -783,7 +783,8 @@ public sealed partial class MainWindow : Window
     private void OnQuitClicked(object sender, RoutedEventArgs e)
     {
         if (!Live) return;
-        NativeMethods.MightyStop();
+        // Stops the native side and removes the tray icon, as the tray menu's Salir does.
+        (Application.Current as App)?.Dispose();
         // Exit is queued rather than called directly so that this click handler returns first.
         DispatcherQueue.GetForCurrentThread().TryEnqueue(() => Application.Current.Exit());
     }

@@ -22,6 +22,7 @@
 #include <windows.h>
 #define API __declspec(dllexport) __stdcall
 #else
+#include <sys/stat.h>
 #include <unistd.h>
 #define API
 #endif
@@ -340,6 +341,13 @@ API int mighty_start(const uint8_t *dir, int len)
     if (len >= (int)sizeof data_dir) return 1;
     memcpy(data_dir, dir, len);
     data_dir[len] = 0;
+#ifdef _WIN32
+    wchar_t wdir[1024];
+    MultiByteToWideChar(CP_UTF8, 0, data_dir, -1, wdir, 1024);
+    CreateDirectoryW(wdir, NULL);
+#else
+    mkdir(data_dir, 0700);
+#endif
     srand((unsigned)time(NULL) ^ (unsigned)(uintptr_t)&len);
     load_state();
     if (!host_name[0]) {
