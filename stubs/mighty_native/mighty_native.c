@@ -107,6 +107,13 @@ static Device *find_device(const char *id)
     return NULL;
 }
 
+/* Closes a phone's connection; the time it left is when it was last seen. */
+static void drop(Device *d)
+{
+    d->connected = d->viewing = 0;
+    d->last_seen = (uint64_t)time(NULL);
+}
+
 static void save_state(void)
 {
     FILE *f = open_file("state.txt", "w");
@@ -255,8 +262,7 @@ static void phone_line(char *line)
     } else if (d && d->connected && strcmp(verb, "view") == 0) {
         d->viewing = 1;
     } else if (d && strcmp(verb, "leave") == 0) {
-        d->connected = d->viewing = 0;
-        d->last_seen = (uint64_t)time(NULL);
+        drop(d);
         save_state();
     }
 }
@@ -504,10 +510,7 @@ API void mighty_set_paused(int value)
     if (!ready()) return;
     paused = value;
     for (int i = 0; paused && i < device_count; i++)
-        if (devices[i].connected) {
-            devices[i].connected = devices[i].viewing = 0;
-            devices[i].last_seen = (uint64_t)time(NULL);
-        }
+        if (devices[i].connected) drop(&devices[i]);
     save_state();
 }
 
@@ -557,10 +560,7 @@ API void mighty_disconnect(const uint8_t *key, int len)
     Device *only = device_for(key, len);
     if (!started || (len && !only)) return;
     for (int i = 0; i < device_count; i++)
-        if (devices[i].connected && (!only || only == &devices[i])) {
-            devices[i].connected = devices[i].viewing = 0;
-            devices[i].last_seen = (uint64_t)time(NULL);
-        }
+        if (devices[i].connected && (!only || only == &devices[i])) drop(&devices[i]);
     save_state();
 }
 
