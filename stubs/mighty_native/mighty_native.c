@@ -4,7 +4,9 @@
  * calls, with the same contracts, and does the work a plain stand-in can do:
  *  - paired devices, the host name and the fingerprint are kept in "state.txt" in the data folder;
  *  - phones are stood in for by lines a person appends to "phone.txt" in the data folder, read on the
- *    next call: "pair KEY CODE NAME", "connect KEY", "view KEY", "leave KEY";
+ *    next call: "pair KEY CODE NAME", "connect KEY", "view KEY", "leave KEY", "input KEY" (an input
+ *    event from a connected phone, counted as refused since none is injected here), and
+ *    "tailscale ACCOUNT" (a Tailscale sign-in finished in the browser as ACCOUNT);
  *  - releases are zip files named like "Mighty-1.2.0.zip" in the folder that MIGHTY_RELEASES names;
  *  - voice, remote access and Tailscale are services that can't be had: state machines that move
  *    through the states the UI shows.
@@ -60,7 +62,8 @@ static int auto_update;
 static double update_started;
 static int voice_enabled, remote_enabled;
 static double voice_started, remote_started, tailscale_started;
-static char tailscale_state[16] = "signed_out";
+static char tailscale_state[16] = "signed_out", tailscale_account[FIELD], tailnet[FIELD], tailscale_dns[FIELD * 2],
+    tailscale_ipv4[16];
 
 static double now_seconds(void)
 {
@@ -162,6 +165,26 @@ static void load_state(void)
     fclose(f);
 }
 
+static void tailscale_signed_out(void)
+{
+    strcpy(tailscale_state, "signed_out");
+    tailscale_account[0] = tailnet[0] = tailscale_dns[0] = tailscale_ipv4[0] = 0;
+}
+
+/* The tailnet is the account's domain; the address is one in Tailscale's 100.64.0.0/10, made from
+ * the fingerprint's first bytes. */
+static void tailscale_signed_in(const char *account)
+{
+    const char *at = strchr(account, '@');
+    unsigned b[3] = {0, 0, 0};
+    strcpy(tailscale_state, "running");
+    snprintf(tailscale_account, FIELD, "%s", account);
+    snprintf(tailnet, FIELD, "%s", at ? at + 1 : account);
+    snprintf(tailscale_dns, sizeof tailscale_dns, "%s.%s", host_name, tailnet);
+    sscanf(fingerprint, "%2x:%2x:%2x", &b[0], &b[1], &b[2]);
+    snprintf(tailscale_ipv4, sizeof tailscale_ipv4, "100.%u.%u.%u", 64 + b[0] % 64, b[1], b[2]);
+}
+
 /* ---- JSON output into a growing buffer ---- */
 
 typedef struct {
@@ -239,6 +262,11 @@ static void phone_line(char *line)
     int used = 0;
     if (sscanf(line, "%15s %255s %n", verb, key, &used) < 2) return;
     Device *d = find_device(key);
+    // The browser is not a phone: pause does not refuse a finished sign-in.
+    if (strcmp(verb, "tailscale") == 0 && strcmp(tailscale_state, "needs_login") == 0) {
+        tailscale_signed_in(key);
+        return;
+    }
     // While paused, phones are refused.
     if (paused) return;
     if (strcmp(verb, "pair") == 0) {
@@ -264,6 +292,8 @@ static void phone_line(char *line)
     } else if (d && strcmp(verb, "leave") == 0) {
         drop(d);
         save_state();
+    } else if (d && d->connected && strcmp(verb, "input") == 0) {
+        rejected++;
     }
 }
 
@@ -342,8 +372,9 @@ API int mighty_start(const uint8_t *dir, int len)
     for (int i = 0; i < event_count; i++) free(events[i]);
     device_count = request_count = event_count = paused = 0;
     voice_enabled = remote_enabled = auto_update = 0;
+    rejected = 0;
     host_name[0] = fingerprint[0] = update_state[0] = 0;
-    strcpy(tailscale_state, "signed_out");
+    tailscale_signed_out();
     if (len >= (int)sizeof data_dir) return 1;
     memcpy(data_dir, dir, len);
     data_dir[len] = 0;
@@ -458,7 +489,15 @@ API int mighty_status_json(uint8_t *buffer, int cap, int *out_len)
     snprintf(auth_url, FIELD, "https://localhost:%d/tailscale/login", PORT);
     put(&j, ",\"tailscale\":{\"available\":true,\"state\":\"%s\",\"auth_url\":", tailscale_state);
     put_string(&j, strcmp(tailscale_state, "needs_login") == 0 ? auth_url : "", 1);
-    put(&j, ",\"tailnet\":null,\"account\":null,\"ipv4\":null,\"dns_name\":null,\"error\":null}}");
+    put(&j, ",\"tailnet\":");
+    put_string(&j, tailnet, 1);
+    put(&j, ",\"account\":");
+    put_string(&j, tailscale_account, 1);
+    put(&j, ",\"ipv4\":");
+    put_string(&j, tailscale_ipv4, 1);
+    put(&j, ",\"dns_name\":");
+    put_string(&j, tailscale_dns, 1);
+    put(&j, ",\"error\":null}}");
     return hand_over(&j, buffer, cap, out_len);
 }
 
@@ -564,10 +603,10 @@ API void mighty_disconnect(const uint8_t *key, int len)
     save_state();
 }
 
-/* Input events a phone sent that the system refused; no phone sends input here. */
+/* Input events a phone sent that the system refused (here every one, as none is injected). */
 API uint64_t mighty_rejected_events(void)
 {
-    return rejected;
+    return ready() ? rejected : 0;
 }
 
 API void mighty_set_voice_enabled(int enabled)
@@ -620,5 +659,5 @@ API void mighty_tailscale_sign_in(void)
 
 API void mighty_tailscale_sign_out(void)
 {
-    if (ready()) strcpy(tailscale_state, "signed_out");
+    if (ready()) tailscale_signed_out();
 }

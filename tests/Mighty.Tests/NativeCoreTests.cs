@@ -110,6 +110,36 @@ public class NativeCoreTests : IDisposable
         Assert.True(Status().IsViewing("phone-1"));
     }
 
+    [Fact]
+    public void InputFromAConnectedPhoneCountsAsRejected()
+    {
+        Pair("phone-1", "Uno");
+        Phone("input phone-1");
+        Phone("input phone-2");
+
+        Assert.Equal(1ul, NativeMethods.RejectedEvents());
+    }
+
+    [Fact]
+    public void TailscaleSignInNeedsALoginThenRunsUntilSignOut()
+    {
+        NativeMethods.TailscaleSignIn();
+        Thread.Sleep(1100);
+        var login = Status().Tailscale!;
+        Assert.Equal("needs_login", login.State);
+        Assert.StartsWith("https://", login.AuthUrl);
+
+        Phone("tailscale ana@example.com");
+        var status = Status();
+        var running = status.Tailscale!;
+        Assert.Equal(("running", "ana@example.com", "example.com", $"{status.HostName}.example.com", null),
+            (running.State, running.Account, running.Tailnet, running.DnsName, running.AuthUrl));
+        Assert.Matches(@"^100\.\d+\.\d+\.\d+$", running.Ipv4);
+
+        NativeMethods.TailscaleSignOut();
+        Assert.Equal(new TailscaleEntry(true, "signed_out", null!, null!, null!, null!, null!, null!), Status().Tailscale);
+    }
+
     public void Dispose()
     {
         NativeMethods.MightyStop();
