@@ -234,7 +234,8 @@ public partial class App : Application, IDisposable
             // window.
             RememberOpenWindow();
             WindowsUpdater.Start(file);
-            NativeMethods.MightyStop();
+            // Stops the native side and removes the tray icon, as the tray menu's Salir does.
+            (Current as App)?.Dispose();
             // Exit is queued rather than called directly so the current timer tick or command
             // returns first.
             DispatcherQueue.GetForCurrentThread().TryEnqueue(Current.Exit);

@@ -710,10 +710,10 @@ public sealed partial class MainWindow : Window
 
     private void OpenPairing()
     {
-        if (!Live || _status?.Pairing is not null) return;
+        if (!Live || _status is not { Pairing: null }) return;
         var json = NativeMethods.MightyPairingJson();
         // The fetched pairing is cached in the current snapshot; the next poll replaces _status.
-        if (json is not null) _status = _status! with { Pairing = StatusJson.ParsePairing(json) };
+        if (json is not null) _status = _status with { Pairing = StatusJson.ParsePairing(json) };
     }
 
     private void ShowPairing(DeviceEntry pairing)
