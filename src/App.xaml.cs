@@ -63,7 +63,7 @@ public partial class App : Application, IDisposable
         _tray = BuildTray();
         // After a self-update the app starts silently in the tray unless the window was open
         // before the update or no device is paired yet.
-        bool updated = Array.IndexOf(Environment.GetCommandLineArgs(), "--updated") >= 0;
+        bool updated = Array.IndexOf(Environment.GetCommandLineArgs(), WindowsUpdater.RelaunchArgument) >= 0;
         // Always called so the marker file is consumed on every launch, not just after an update.
         bool reopen = TakeReopenWindow();
         if (!updated || reopen || NeedsSetup())
@@ -224,8 +224,6 @@ public partial class App : Application, IDisposable
         {
             return;
         }
-        var file = update.File;
-
         InstallingUpdate = true;
         UpdateInstallError = null;
         try
@@ -233,7 +231,7 @@ public partial class App : Application, IDisposable
             // The marker is written before exiting so the updated process reopens the settings
             // window.
             RememberOpenWindow();
-            WindowsUpdater.Start(file);
+            WindowsUpdater.Start(update.File);
             // Stops the native side and removes the tray icon, as the tray menu's Salir does.
             (Current as App)?.Dispose();
             // Exit is queued rather than called directly so the current timer tick or command
