@@ -64,7 +64,7 @@ public sealed partial class MainWindow : Window
         PollStatus();
         if (fixture?.Page is { } page) Select(page);
 
-        _poll = DispatcherQueueHelper();
+        _poll = CreateTimer();
         _poll.Interval = TimeSpan.FromSeconds(1);
         _poll.Tick += (_, _) => PollStatus();
         if (fixture is null) _poll.Start();
@@ -87,7 +87,7 @@ public sealed partial class MainWindow : Window
     }
 
     private bool Live => _fixture is null;
-    private DispatcherQueueTimer DispatcherQueueHelper() => DispatcherQueue.GetForCurrentThread().CreateTimer();
+    private DispatcherQueueTimer CreateTimer() => DispatcherQueue.GetForCurrentThread().CreateTimer();
 
     internal void ShowElevatedWarning(ulong rejected)
     {
@@ -224,7 +224,7 @@ public sealed partial class MainWindow : Window
     private void Select(string page) =>
         Nav.SelectedItem = page switch
         {
-            DefaultPage => (object)StatusItem,
+            DefaultPage => StatusItem,
             "pair" => PairItem,
             "voice" => VoiceItem,
             "general" => GeneralItem,
