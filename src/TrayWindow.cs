@@ -46,8 +46,8 @@ internal sealed class TrayWindow : Window
 
         // Asks the desktop window manager for rounded corners; attribute 33 is the corner
         // preference.
-        var surface = 2; // DWMWCP_ROUND
-        DwmSetWindowAttribute(_hwnd, 33, ref surface, sizeof(int));
+        var cornerPreference = 2; // DWMWCP_ROUND
+        DwmSetWindowAttribute(_hwnd, 33, ref cornerPreference, sizeof(int));
 
         _panel.DismissRequested += Dismiss;
         // Content growing or shrinking while open, such as the update row appearing, moves the
@@ -148,15 +148,15 @@ internal sealed class TrayWindow : Window
         // the taskbar is, and so where the menu belongs.
         var bottomGap = desktop.Bottom - _anchor.Y - _anchor.Height / 2;
         var topGap = _anchor.Y + _anchor.Height / 2 - desktop.Top;
-        var rightGap = _anchor.X + _anchor.Width / 2 - desktop.Left;
-        var leftGap = desktop.Right - _anchor.X - _anchor.Width / 2;
-        var minGap = Math.Min(Math.Min(bottomGap, topGap), Math.Min(rightGap, leftGap));
+        var leftGap = _anchor.X + _anchor.Width / 2 - desktop.Left;
+        var rightGap = desktop.Right - _anchor.X - _anchor.Width / 2;
+        var minGap = Math.Min(Math.Min(bottomGap, topGap), Math.Min(leftGap, rightGap));
 
         // Nearest edge left or right means a vertical taskbar: the menu sits beside the icon and
         // is centred on it vertically.
-        if (minGap == rightGap || minGap == leftGap)
+        if (minGap == leftGap || minGap == rightGap)
         {
-            x = minGap == rightGap
+            x = minGap == leftGap
                 ? Math.Max(work.Left, _anchor.X + _anchor.Width) + margin
                 : Math.Min(work.Right, _anchor.X) - margin - width;
             // The Math.Max upper bound keeps the clamp range valid when the menu is taller than
