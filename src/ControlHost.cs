@@ -98,11 +98,11 @@ internal sealed record StatusJson(
       root.GetProperty("port").GetUInt16(),
       root.GetProperty("fingerprint").GetString() ?? "",
       root.GetProperty("paused").GetBoolean(),
-      ParseList(root.GetProperty("connected"), name => (
-        name.GetProperty("id").GetString() ?? "",
-        name.GetProperty("name").GetString() ?? "",
+      ParseList(root.GetProperty("connected"), device => (
+        device.GetProperty("id").GetString() ?? "",
+        device.GetProperty("name").GetString() ?? "",
         // a client too old to report it counts as not viewing
-        name.TryGetProperty("viewing", out var viewingValue) &&
+        device.TryGetProperty("viewing", out var viewingValue) &&
         viewingValue.GetBoolean()
       )),
       ParseList(root.GetProperty("devices"), device => new DeviceEntry(

@@ -540,9 +540,9 @@ public sealed partial class MainWindow : Window
                 TitleUpdateProgress.IsActive = busy;
                 // While downloading or installing, the title button stays visible but cannot be
                 // clicked or focused.
-                var button = state is "available" or "ready";
-                TitleUpdateButton.IsHitTestVisible = button;
-                TitleUpdateButton.IsTabStop = button;
+                var clickable = state is "available" or "ready";
+                TitleUpdateButton.IsHitTestVisible = clickable;
+                TitleUpdateButton.IsTabStop = clickable;
                 ToolTipService.SetToolTip(TitleUpdateButton, state switch
                 {
                     "available" => $"Descarga Mighty {update!.Version}; después reinicia para instalarla.",
